@@ -14,7 +14,7 @@ namespace Webrequest.System.Net
         {
             try
             {
-                var lines = File.ReadAllLines(@".\endpoints.txt");
+                var lines = File.ReadAllLines("endpoints.txt");
                 Console.WriteLine("###################### Validation of MDE GateWays #################");
 
                 string proxy = GetMMAproxyUrl();
@@ -137,7 +137,7 @@ namespace Webrequest.System.Net
 
             try
             {
-                Type placeType = Marshal.GetTypeFromCLSID(new Guid("7B250F68-BA8C-4353-BC72-8D41A0D4C2C0"));
+                Type placeType = Type.GetTypeFromCLSID(new Guid("7B250F68-BA8C-4353-BC72-8D41A0D4C2C0"));
                 ManagementServiceConfiguration msConfig = (ManagementServiceConfiguration)Activator.CreateInstance(placeType);
                 proxy = msConfig.proxyUrl;
             }
