@@ -137,8 +137,8 @@ namespace Webrequest.System.Net
 
             try
             {
-                Type placeType = Type.GetTypeFromCLSID(new Guid("7B250F68-BA8C-4353-BC72-8D41A0D4C2C0"));
-                ManagementServiceConfiguration msConfig = (ManagementServiceConfiguration)Activator.CreateInstance(placeType);
+                Type msConfigType = Type.GetTypeFromCLSID(new Guid("7B250F68-BA8C-4353-BC72-8D41A0D4C2C0"));
+                ManagementServiceConfiguration msConfig = (ManagementServiceConfiguration)Activator.CreateInstance(msConfigType);
                 proxy = msConfig.proxyUrl;
             }
             catch (COMException)
