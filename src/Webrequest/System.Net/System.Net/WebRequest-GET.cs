@@ -133,20 +133,16 @@ namespace Webrequest.System.Net
         /// <returns>OMS proxy url</returns>
         private static string GetMMAproxyUrl()
         {
-            string proxy = null;
-
             try
             {
                 Type msConfigType = Type.GetTypeFromCLSID(new Guid("7B250F68-BA8C-4353-BC72-8D41A0D4C2C0"));
                 ManagementServiceConfiguration msConfig = (ManagementServiceConfiguration)Activator.CreateInstance(msConfigType);
-                proxy = msConfig.proxyUrl;
+                return msConfig.proxyUrl;
             }
             catch (COMException)
             {
                 return null;
             }
-
-            return proxy;
         }
         #endregion
     }
