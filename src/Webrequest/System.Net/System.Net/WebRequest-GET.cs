@@ -127,8 +127,8 @@ namespace Webrequest.System.Net
 
         /// <summary>
         /// Read MMA (Operation Management Suite MMA agent) proxy url. It may be configured using cscript
-        ///   cd /d “%ProgramFiles%\Microsoft   Monitoring Agent\Agent”  || cd /d “%ProgramFiles(x86)%\Microsoft Monitoring Agent\Agent”
-        ///   cscript  cscript  AgentConfigManager.wsf  -setProxyUrl <urlstring>
+        ///   cd /d "%ProgramFiles%\Microsoft Monitoring Agent\Agent"  || cd /d "%ProgramFiles(x86)%\Microsoft Monitoring Agent\Agent"
+        ///   cscript AgentConfigManager.wsf  -setProxyUrl <urlstring>
         /// </summary>
         /// <returns>OMS proxy url</returns>
         private static string GetMMAproxyUrl()
